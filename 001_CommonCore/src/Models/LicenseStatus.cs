@@ -1,0 +1,11 @@
+namespace Common.Core.Models;
+
+public enum LicenseStatus
+{
+    Trial,
+    TrialExpired,
+    Licensed,
+    LicensedOffline,
+    Revoked,
+    Invalid,
+}
