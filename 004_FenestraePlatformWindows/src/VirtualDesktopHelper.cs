@@ -22,7 +22,7 @@ public static partial class VirtualDesktopHelper
             var desktopId = GetCurrentDesktopId();
             if (desktopId is null) return;
 
-            var mgr = (IVirtualDesktopManager)new CVirtualDesktopManager();
+            var mgr = (IVirtualDesktopManager)new Interop.VirtualDesktopManager();
             // The returned HRESULT is ignored; if the call fails, onCurrent stays false and a move
             // is still tried.
             mgr.IsWindowOnCurrentVirtualDesktop(hwnd, out var onCurrent);

@@ -67,6 +67,10 @@ public static class SnapEngine
             // away. With a 1600 px safe zone, 8 columns give 200 px columns and a 50 px grid
             // threshold.
             var gridSnapThreshold = Math.Max(threshold, colWidth / 4);
+            // An axis that found nothing within the normal threshold is reseeded above the grid
+            // threshold, so the grid lines below can pull from that further distance.
+            if (bestSnapDistX > threshold) bestSnapDistX = gridSnapThreshold + 1;
+            if (bestSnapDistY > threshold) bestSnapDistY = gridSnapThreshold + 1;
 
             for (var c = 0; c <= settings.GridColumns; c++)
             {
@@ -144,8 +148,8 @@ public static class SnapEngine
     {
         var delta = targetPos - edgePos;
         var dist = Math.Abs(delta);
-        // The threshold is not tested here; the caller seeds bestDist above it, so any candidate
-        // beyond that start value is ignored.
+        // The threshold is not tested here; the caller seeds bestDist one above the threshold in
+        // force (the grid's when nothing nearer was found), so any candidate beyond it is ignored.
         if (dist < bestDist)
         {
             bestDist = dist;

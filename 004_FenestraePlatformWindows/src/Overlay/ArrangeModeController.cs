@@ -102,7 +102,7 @@ public sealed class ArrangeModeController : IDisposable
     private List<(IntPtr handle, Rect origRect, int relativeDx, int relativeDy)> _multiDragGroup = [];
     private List<Rect>? _multiDragProjected;
     private bool _isResizing;
-    private HitZone _resizeZone = HitZone.Body;
+    private HitZone _resizeZone = HitZone.Move;
     private Rect _originalDraggedRect;
 
     // Persistent selection — windows selected via Shift+click, used for align/distribute/save
@@ -481,8 +481,8 @@ public sealed class ArrangeModeController : IDisposable
         var zone = HitTestEngine.Test(_pendingDragStartX, _pendingDragStartY, _draggedRect, 8);
         Log($"  HitTest: zone={zone} (click at {_pendingDragStartX},{_pendingDragStartY} vs rect {_draggedRect.Left},{_draggedRect.Top},{_draggedRect.Right},{_draggedRect.Bottom}, threshold=8)");
 
-        // HitZone.None is treated like Body, so it starts a move rather than a resize.
-        if (zone != HitZone.Body && zone != HitZone.None)
+        // HitZone.None is treated like Move (the body), so it starts a move rather than a resize.
+        if (zone != HitZone.Move && zone != HitZone.None)
         {
             // Edge resize — the opposite edges stay anchored
             _isResizing = true;
@@ -583,8 +583,7 @@ public sealed class ArrangeModeController : IDisposable
             {
                 // The `with` expression copies the record, so setting GridColumns does not change
                 // the shared _settings.
-                effectiveSettings = _settings with { };
-                effectiveSettings.GridColumns = GridPresets[_gridPresetIndex];
+                effectiveSettings = _settings with { GridColumns = GridPresets[_gridPresetIndex] };
             }
 
             var result = SnapEngine.Snap(proposed, _otherRects, _currentMonitorBounds, effectiveSettings);
@@ -839,7 +838,7 @@ public sealed class ArrangeModeController : IDisposable
             return false;
         // Ctrl comes from either tracked or polled state, but Shift uses only the tracked flag.
         bool ctrl = _ctrlHeld || (_isKeyDown?.Invoke(VK_LCONTROL) ?? false) || (_isKeyDown?.Invoke(VK_CONTROL) ?? false);
-        return combo.Matches(keyCode, ctrl: ctrl, shift: _shiftHeld);
+        return combo.Matches(keyCode, ctrl: ctrl, shift: _shiftHeld, alt: false);
     }
 
     public void HandleKeyDown(int keyCode)
