@@ -153,6 +153,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         var settings = await AppServices.SettingsService!.LoadAsync();
         DebugFileLogger.SetDebugMode(settings.DebugLogging);
         _arrangeController?.SetKeyBindings(settings.KeyBindings);
+        _arrangeController?.SetSnapSettings(settings.SnapThreshold, settings.ArrangeModePadding);
         RegisterHotkeysFromSettings(settings.KeyBindings);
         EnsureArrangeWindow();
         // EnsureArrangeWindow has just assigned the field, so the null-forgiving access cannot
@@ -275,6 +276,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     {
         var settings = await AppServices.SettingsService!.LoadAsync();
         _arrangeController?.SetKeyBindings(settings.KeyBindings);
+        _arrangeController?.SetSnapSettings(settings.SnapThreshold, settings.ArrangeModePadding);
         RegisterHotkeysFromSettings(settings.KeyBindings);
         EnsureArrangeWindow();
         _arrangeWindow!.BuildHotkeyReference(settings.KeyBindings);

@@ -82,18 +82,24 @@ public sealed class JobTests : IDisposable
         Assert.Equal(new Rect(1500, 500, 1800, 900), RectOf(calc));
     }
 
-    [Fact]
-    public void ArrangeMode_DragSnapsToNeighbour()
+    [Theory]
+    [InlineData(15, true)]
+    [InlineData(8, false)]
+    public void ArrangeMode_DragSnapsToNeighbourWithinTheSettingsThreshold(int threshold, bool snaps)
     {
         var left = _desktop.Open(@"C:\Apps\a.exe", "A", 100, 100, 500, 400);
         var right = _desktop.Open(@"C:\Apps\b.exe", "B", 700, 100, 1100, 400);
+        var settings = new AppSettings { SnapThreshold = threshold };
         using var controller = NewController();
+        controller.SetSnapSettings(settings.SnapThreshold, settings.ArrangeModePadding);
         controller.Toggle();
 
-        // Grab B's body and drop it 10 px right of A's right edge: it snaps flush against A.
+        // Grab B's body and drop it 10 px right of A's right edge.
         _desktop.Drag(900, 250, 710, 250);
 
-        Assert.Equal(new Rect(500, 100, 900, 400), RectOf(right));
+        // Flush against A, or else the 6-column grid line at 958 takes its right edge.
+        var expectedLeft = snaps ? 500 : 558;
+        Assert.Equal(new Rect(expectedLeft, 100, expectedLeft + 400, 400), RectOf(right));
         Assert.Equal(new Rect(100, 100, 500, 400), RectOf(left));
     }
 

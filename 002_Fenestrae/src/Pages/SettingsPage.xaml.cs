@@ -515,6 +515,9 @@ public sealed partial class SettingsPage : Page
         settings.StartMinimized = StartMinimizedToggle.IsOn;
 
         await AppServices.SettingsService.SaveAsync(settings);
+        // Hands the snap threshold and padding to arrange mode along with the key bindings.
+        if (AppServices.MainWindow is not null)
+            await AppServices.MainWindow.ReloadKeyBindingsAsync();
     }
 
     // ── License ───────────────────────────────────────────────────

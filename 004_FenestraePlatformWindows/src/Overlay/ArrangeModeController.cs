@@ -57,6 +57,12 @@ public sealed class ArrangeModeController : IDisposable
         _keyBindings = bindings;
     }
 
+    /// <summary>Set the snap threshold and monitor padding from user settings.</summary>
+    public void SetSnapSettings(int snapThreshold, int padding)
+    {
+        _settings = _settings with { SnapThreshold = snapThreshold, Padding = padding };
+    }
+
     /// <summary>The last saved/loaded profile name, remembered across overlay sessions.</summary>
     public string? LastProfileName { get; set; }
 
