@@ -100,6 +100,8 @@ internal static class LayoutDriftChecker
                     string desktopName = VirtualDesktopHelper.GetCurrentDesktopName();
                     _ = await AppServices.ProfileService.SaveProfileAsync(
                         name, filteredWindows, topology, desktopName);
+                    if (AppServices.TrayManager is not null)
+                        await AppServices.TrayManager.RefreshMenuAsync();
                 }
             }
         }

@@ -125,6 +125,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         _arrangeController.ProfileSaved = profile =>
         {
             AppServices.BaselineProfile = profile;
+            _ = _trayManager?.RefreshMenuAsync();
         };
 
         AppServices.ProfileService = ProfileService;
@@ -152,6 +153,10 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     {
         var settings = await AppServices.SettingsService!.LoadAsync();
         DebugFileLogger.SetDebugMode(settings.DebugLogging);
+        StartupRegistration.Apply(settings.RunAtStartup);
+        // Runs after OnLaunched has handed over the tray, so the window can start hidden there.
+        if (settings.StartMinimized && _trayManager != null)
+            HideToTray();
         _arrangeController?.SetKeyBindings(settings.KeyBindings);
         _arrangeController?.SetSnapSettings(settings.SnapThreshold, settings.ArrangeModePadding);
         RegisterHotkeysFromSettings(settings.KeyBindings);

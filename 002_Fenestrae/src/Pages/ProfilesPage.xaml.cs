@@ -111,7 +111,7 @@ public sealed partial class ProfilesPage : Page
 
         if (!licensed)
         {
-            StatusInfoBar.Title = licenseStatus == Common.Core.Models.LicenseStatus.Expired ? "Your trial has expired"
+            StatusInfoBar.Title = licenseStatus == Common.Core.Models.LicenseStatus.TrialExpired ? "Your trial has expired"
                 : "Your license is no longer active";
             StatusInfoBar.Message = "Purchase a license to continue saving and restoring layouts.";
             StatusInfoBar.Severity = InfoBarSeverity.Warning;

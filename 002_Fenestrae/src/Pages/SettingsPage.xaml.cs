@@ -458,7 +458,7 @@ public sealed partial class SettingsPage : Page
             var restoreBtn = btn;
             // The delayed restore runs through the dispatcher, so the Content assignment after the
             // delay happens on the UI thread.
-            DispatcherQueue.GetForCurrentThread().TryEnqueue(async () =>
+            Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread().TryEnqueue(async () =>
             {
                 await Task.Delay(3000);
                 restoreBtn.Content = restoreCombo.ToDisplayString();
@@ -515,6 +515,7 @@ public sealed partial class SettingsPage : Page
         settings.StartMinimized = StartMinimizedToggle.IsOn;
 
         await AppServices.SettingsService.SaveAsync(settings);
+        StartupRegistration.Apply(settings.RunAtStartup);
         // Hands the snap threshold and padding to arrange mode along with the key bindings.
         if (AppServices.MainWindow is not null)
             await AppServices.MainWindow.ReloadKeyBindingsAsync();
@@ -528,7 +529,7 @@ public sealed partial class SettingsPage : Page
         var status = AppServices.LicenseManager.GetStatus(info);
 
         // There is no default case. A status not listed here leaves the previous icon and text in
-        // place. Only Licensed and CachedLicensed hide the button.
+        // place. Only Licensed and LicensedOffline hide the button.
         switch (status)
         {
             case LicenseStatus.Trial:
@@ -546,27 +547,27 @@ public sealed partial class SettingsPage : Page
                 LicenseDetailText.Text = "Thank you for purchasing Fenestrae!";
                 LicenseButton.Visibility = Visibility.Collapsed;
                 break;
-            case LicenseStatus.CachedLicensed:
+            case LicenseStatus.LicensedOffline:
                 LicenseIcon.Glyph = "\uE73E"; // CHECK mark
                 LicenseStatusText.Text = "Licensed (offline)";
                 LicenseDetailText.Text = "License will be verified when you're back online";
                 LicenseButton.Visibility = Visibility.Collapsed;
                 break;
-            case LicenseStatus.SubscriptionExpired:
+            case LicenseStatus.Revoked:
                 LicenseIcon.Glyph = "\uE783"; // WARNING
                 LicenseStatusText.Text = "License expired";
                 LicenseDetailText.Text = "Your subscription has expired. Renew to continue.";
                 LicenseButton.Content = "Renew License";
                 LicenseButton.Visibility = Visibility.Visible;
                 break;
-            case LicenseStatus.Unlicensed:
+            case LicenseStatus.TrialExpired:
                 LicenseIcon.Glyph = "\uE783"; // WARNING
                 LicenseStatusText.Text = "Trial expired";
                 LicenseDetailText.Text = "Purchase a license to continue using all features";
                 LicenseButton.Content = "Enter License Key";
                 LicenseButton.Visibility = Visibility.Visible;
                 break;
-            case LicenseStatus.Corrupted:
+            case LicenseStatus.Invalid:
                 LicenseIcon.Glyph = "\uE783"; // WARNING
                 LicenseStatusText.Text = "License error";
                 LicenseDetailText.Text = "License data is corrupted. Please enter your license key again.";
@@ -583,7 +584,7 @@ public sealed partial class SettingsPage : Page
 
         // Only these two statuses are offered the purchase option first. Every other status goes
         // straight to key entry.
-        if (status is LicenseStatus.Unlicensed or LicenseStatus.SubscriptionExpired)
+        if (status is LicenseStatus.TrialExpired or LicenseStatus.Revoked)
         {
             var dialog = new ContentDialog
             {

@@ -117,4 +117,11 @@ public static class User32Extra
 
     [DllImport("user32.dll", EntryPoint = "DrawTextW", CharSet = CharSet.Unicode)]
     public static extern int DrawText(nint hdc, string lpchText, int cchText, ref RECT lprc, uint format);
+
+    [DllImport("user32.dll", EntryPoint = "LoadImageW", CharSet = CharSet.Unicode, SetLastError = true)]
+    public static extern nint LoadImage(nint hInst, string name, uint type, int cx, int cy, uint fuLoad);
+
+    /// <summary>With a null instance, lpIconName is a system icon id such as IDI_APPLICATION (32512).</summary>
+    [DllImport("user32.dll", EntryPoint = "LoadIconW")]
+    public static extern nint LoadIcon(nint hInstance, nint lpIconName);
 }
