@@ -154,9 +154,6 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         var settings = await AppServices.SettingsService!.LoadAsync();
         DebugFileLogger.SetDebugMode(settings.DebugLogging);
         StartupRegistration.Apply(settings.RunAtStartup);
-        // Runs after OnLaunched has handed over the tray, so the window can start hidden there.
-        if (settings.StartMinimized && _trayManager != null)
-            HideToTray();
         _arrangeController?.SetKeyBindings(settings.KeyBindings);
         _arrangeController?.SetSnapSettings(settings.SnapThreshold, settings.ArrangeModePadding);
         RegisterHotkeysFromSettings(settings.KeyBindings);
@@ -287,10 +284,13 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         _arrangeWindow!.BuildHotkeyReference(settings.KeyBindings);
     }
 
-    public void InitializeTray(TrayIconManager trayManager)
+    public async void InitializeTray(TrayIconManager trayManager)
     {
         _trayManager = trayManager;
         AppServices.TrayManager = trayManager;
+        // With a tray to come back from, the window can start hidden there.
+        if ((await AppServices.SettingsService.LoadAsync()).StartMinimized)
+            HideToTray();
     }
 
     private void NavView_SelectionChanged(Microsoft.UI.Xaml.Controls.NavigationView sender, Microsoft.UI.Xaml.Controls.NavigationViewSelectionChangedEventArgs args)
