@@ -38,7 +38,8 @@ public sealed class TrayIconManager : IDisposable
         if (icon == 0)
             icon = User32Extra.LoadIcon(0, IDI_APPLICATION);
 
-        _trayIcon = new TrayIconWithContextMenu("Fenestrae")
+        // The icon's GUID is made from the program's path: Windows ties a GUID to the path that first used it.
+        _trayIcon = new TrayIconWithContextMenu()
         {
             Icon = icon,
             ToolTip = "Fenestrae",

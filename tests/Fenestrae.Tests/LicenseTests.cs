@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using Common.Core.Interfaces;
@@ -43,6 +44,38 @@ public sealed class LicenseTests : IDisposable
         _clock.UtcNow = _clock.UtcNow.AddMinutes(1);
         Assert.Equal(LicenseStatus.TrialExpired, await StatusAsync(NewManager()));
         Assert.False(LicenseManager.IsFeatureAvailable(await StatusAsync(NewManager())));
+    }
+
+    /// <summary>One thread runs every posted callback in turn, as the UI thread does.</summary>
+    private sealed class SingleThreadContext : SynchronizationContext
+    {
+        private readonly BlockingCollection<(SendOrPostCallback Callback, object? State)> _queue = [];
+
+        public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
+
+        public void Run()
+        {
+            SetSynchronizationContext(this);
+            foreach (var (callback, state) in _queue.GetConsumingEnumerable())
+                callback(state);
+        }
+    }
+
+    [Fact]
+    public async Task HotkeyLookup_BlockingOnUiThread_ReturnsTrialOnceLicenceFileExists()
+    {
+        await NewManager().GetOrCreateLicenseInfoAsync();
+        var context = new SingleThreadContext();
+        var done = new TaskCompletionSource<LicenseStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
+        // As MainWindow.OnHotkey does it: blocking on the lookup inside a callback of the UI thread.
+        context.Post(_ =>
+        {
+            var manager = NewManager();
+            done.SetResult(manager.GetStatus(manager.GetOrCreateLicenseInfoAsync().GetAwaiter().GetResult()));
+        }, null);
+        new Thread(context.Run) { IsBackground = true }.Start();
+
+        Assert.Equal(LicenseStatus.Trial, await done.Task.WaitAsync(TimeSpan.FromSeconds(5)));
     }
 
     [Fact]

@@ -16,21 +16,25 @@ public sealed class WindowsStorageProvider : IStorageProvider
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), appName);
     }
 
-    public async Task<string?> ReadAsync(string relativePath)
+    // The files are a few kilobytes and are read and written synchronously, so the tasks come back
+    // completed. MainWindow.OnHotkey blocks the UI thread on the licence lookup; a continuation
+    // posted back to that thread would never run.
+    public Task<string?> ReadAsync(string relativePath)
     {
         var path = FullPath(relativePath);
-        return File.Exists(path) ? await File.ReadAllTextAsync(path) : null;
+        return Task.FromResult(File.Exists(path) ? File.ReadAllText(path) : null);
     }
 
-    public async Task WriteAsync(string relativePath, string content)
+    public Task WriteAsync(string relativePath, string content)
     {
         var path = FullPath(relativePath);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         // Written beside the target first and then moved over it, so a crash mid-write never
         // leaves a half-written file behind.
         var temp = path + ".tmp";
-        await File.WriteAllTextAsync(temp, content);
+        File.WriteAllText(temp, content);
         File.Move(temp, path, overwrite: true);
+        return Task.CompletedTask;
     }
 
     public Task DeleteAsync(string relativePath)
