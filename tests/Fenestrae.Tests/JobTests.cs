@@ -103,12 +103,17 @@ public sealed class JobTests : IDisposable
         Assert.Equal(new Rect(100, 100, 500, 400), RectOf(left));
     }
 
-    [Fact]
-    public void ArrangeMode_ShiftClickTwoAndAlignLeft()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void ArrangeMode_ShiftClickTwoAndAlignLeft(bool bindingNeedsWin)
     {
         var a = _desktop.Open(@"C:\Apps\a.exe", "A", 100, 100, 500, 400);
         var b = _desktop.Open(@"C:\Apps\b.exe", "B", 300, 500, 900, 800);
         using var controller = NewController();
+        var bindings = AppSettings.DefaultKeyBindings();
+        bindings["arrange.align_left"].Win = bindingNeedsWin;
+        controller.SetKeyBindings(bindings);
         controller.Toggle();
 
         _desktop.PressKey(VK_SHIFT);
@@ -118,8 +123,10 @@ public sealed class JobTests : IDisposable
         Assert.Equal(2, controller.SelectedCount);
         _desktop.Type('L');
 
+        // L alone does not fire a binding that asks for Win + L.
+        var bLeft = bindingNeedsWin ? 300 : 100;
         Assert.Equal(new Rect(100, 100, 500, 400), RectOf(a));
-        Assert.Equal(new Rect(100, 500, 700, 800), RectOf(b));
+        Assert.Equal(new Rect(bLeft, 500, bLeft + 600, 800), RectOf(b));
     }
 
     [Fact]

@@ -38,8 +38,8 @@ public sealed class KeyCombo
         return string.Join(" + ", parts);
     }
 
-    public bool Matches(int vkCode, bool ctrl, bool shift, bool alt) =>
-        Key == vkCode && Ctrl == ctrl && Shift == shift && Alt == alt;
+    public bool Matches(int vkCode, bool ctrl, bool shift, bool alt, bool win) =>
+        Key == vkCode && Ctrl == ctrl && Shift == shift && Alt == alt && Win == win;
 
     private static string VirtualKeyName(int vk) => vk switch
     {

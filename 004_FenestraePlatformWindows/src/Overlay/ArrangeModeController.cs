@@ -20,6 +20,8 @@ public sealed class ArrangeModeController : IDisposable
     private const int VK_RSHIFT = 0xA1;
     private const int VK_LCONTROL = 0xA2;
     private const int VK_RCONTROL = 0xA3;
+    private const int VK_LWIN = 0x5B;
+    private const int VK_RWIN = 0x5C;
     private const int VK_ESCAPE = 0x1B;
     private const int VK_RETURN = 0x0D;
     private const int VK_BACK = 0x08;
@@ -842,9 +844,11 @@ public sealed class ArrangeModeController : IDisposable
     {
         if (!_keyBindings.TryGetValue(action, out var combo))
             return false;
-        // Ctrl comes from either tracked or polled state, but Shift uses only the tracked flag.
+        // Ctrl comes from either tracked or polled state, Win only from polled state, and Shift
+        // uses only the tracked flag.
         bool ctrl = _ctrlHeld || (_isKeyDown?.Invoke(VK_LCONTROL) ?? false) || (_isKeyDown?.Invoke(VK_CONTROL) ?? false);
-        return combo.Matches(keyCode, ctrl: ctrl, shift: _shiftHeld, alt: false);
+        bool win = (_isKeyDown?.Invoke(VK_LWIN) ?? false) || (_isKeyDown?.Invoke(VK_RWIN) ?? false);
+        return combo.Matches(keyCode, ctrl: ctrl, shift: _shiftHeld, alt: false, win: win);
     }
 
     public void HandleKeyDown(int keyCode)
