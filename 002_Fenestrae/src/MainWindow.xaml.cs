@@ -176,6 +176,9 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             var current = $"{version.Major}.{version.Minor}.{version.Build}";
             var update = await AppServices.UpdateService!.CheckForUpdateAsync(current);
             if (update == null) return;
+            // Parsed here, inside the try, so a bad URL is swallowed instead of being thrown on
+            // the UI thread.
+            var url = new Uri(update.Url);
 
             // The check finishes off the UI thread, so the InfoBar is updated on the dispatcher.
             _dispatcherQueue.TryEnqueue(() =>
@@ -185,7 +188,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                 var link = new Microsoft.UI.Xaml.Controls.HyperlinkButton
                 {
                     Content = "Download",
-                    NavigateUri = new Uri(update.Url),
+                    NavigateUri = url,
                 };
                 UpdateInfoBar.ActionButton = link;
                 UpdateInfoBar.IsOpen = true;
@@ -256,12 +259,12 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         if (bindings.TryGetValue("global.arrange_mode", out var arrangeCombo))
         {
             var ok = User32.RegisterHotKey(_hwnd, HOTKEY_ID_ARRANGE, (uint)arrangeCombo.ToModifierFlags(), (uint)arrangeCombo.Key);
+            // Must be read right after RegisterHotKey, before any other call (the log's file
+            // I/O included) can overwrite the thread's last error.
+            var err = ok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error();
             AppendLog($"RegisterHotKey {arrangeCombo.ToDisplayString()}: {ok}");
             if (!ok)
             {
-                // Must be read right after RegisterHotKey, before any other call can overwrite the
-                // thread's last error.
-                var err = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
                 AppendLog($"Win32 error: {err}");
             }
         }

@@ -116,7 +116,7 @@ public sealed partial class ProfilesPage : Page
             StatusInfoBar.Message = "Purchase a license to continue saving and restoring layouts.";
             StatusInfoBar.Severity = InfoBarSeverity.Warning;
             // The licence warning cannot be dismissed. ShowStatus sets IsClosable back to true
-            // when it reuses the bar.
+            // and clears the title when it reuses the bar.
             StatusInfoBar.IsClosable = false;
             StatusInfoBar.IsOpen = true;
         }
@@ -472,52 +472,76 @@ public sealed partial class ProfilesPage : Page
 
     private async Task EditProfile(string profileId)
     {
-        var profile = await AppServices.ProfileService.LoadProfileAsync(profileId);
-        if (profile is null)
+        try
         {
-            AppServices.Log($"Profile not found: {profileId}");
-            return;
-        }
+            var profile = await AppServices.ProfileService.LoadProfileAsync(profileId);
+            if (profile is null)
+            {
+                AppServices.Log($"Profile not found: {profileId}");
+                return;
+            }
 
-        var edited = await ProfileEditorDialog.ShowAsync(profile, this.XamlRoot);
-        if (edited is not null)
+            var edited = await ProfileEditorDialog.ShowAsync(profile, this.XamlRoot);
+            if (edited is not null)
+            {
+                await AppServices.ProfileService.UpdateProfileAsync(edited);
+                AppServices.Log($"Updated profile \"{edited.Name}\"");
+                ShowStatus($"Updated \"{edited.Name}\"", InfoBarSeverity.Success);
+                await RefreshAfterMutation();
+            }
+        }
+        catch (Exception ex)
         {
-            await AppServices.ProfileService.UpdateProfileAsync(edited);
-            AppServices.Log($"Updated profile \"{edited.Name}\"");
-            ShowStatus($"Updated \"{edited.Name}\"", InfoBarSeverity.Success);
-            await RefreshAfterMutation();
+            AppServices.Log($"Edit failed: {ex.Message}");
+            ShowStatus($"Edit failed: {ex.Message}", InfoBarSeverity.Error);
         }
     }
 
     private async Task DeleteProfile(Profile profile)
     {
-        var dialog = new ContentDialog
+        try
         {
-            Title = "Delete Profile",
-            Content = $"Delete \"{profile.Name}\"? This cannot be undone.",
-            PrimaryButtonText = "Delete",
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Close,
-            XamlRoot = this.XamlRoot,
-        };
+            var dialog = new ContentDialog
+            {
+                Title = "Delete Profile",
+                Content = $"Delete \"{profile.Name}\"? This cannot be undone.",
+                PrimaryButtonText = "Delete",
+                CloseButtonText = "Cancel",
+                DefaultButton = ContentDialogButton.Close,
+                XamlRoot = this.XamlRoot,
+            };
 
-        var result = await dialog.ShowAsync();
-        if (result != ContentDialogResult.Primary)
-            return;
+            var result = await dialog.ShowAsync();
+            if (result != ContentDialogResult.Primary)
+                return;
 
-        await AppServices.ProfileService.DeleteProfileAsync(profile.Id);
-        AppServices.Log($"Deleted profile \"{profile.Name}\"");
-        ShowStatus($"Deleted \"{profile.Name}\"", InfoBarSeverity.Success);
-        await RefreshAfterMutation();
+            await AppServices.ProfileService.DeleteProfileAsync(profile.Id);
+            AppServices.Log($"Deleted profile \"{profile.Name}\"");
+            ShowStatus($"Deleted \"{profile.Name}\"", InfoBarSeverity.Success);
+            await RefreshAfterMutation();
+        }
+        catch (Exception ex)
+        {
+            AppServices.Log($"Delete failed: {ex.Message}");
+            ShowStatus($"Delete failed: {ex.Message}", InfoBarSeverity.Error);
+        }
     }
 
     private async Task ToggleFavorite(Profile profile, bool isFavorite)
     {
-        // This changes the profile instance the card was built from. The list is then rebuilt from
-        // the service, so the card reflects the stored state.
-        profile.IsFavorite = isFavorite;
-        await AppServices.ProfileService.UpdateProfileAsync(profile);
-        await RefreshAfterMutation();
+        try
+        {
+            // This changes the profile instance the card was built from. The list is then rebuilt
+            // from the service, so the card reflects the stored state.
+            profile.IsFavorite = isFavorite;
+            await AppServices.ProfileService.UpdateProfileAsync(profile);
+            await RefreshAfterMutation();
+        }
+        catch (Exception ex)
+        {
+            AppServices.Log($"Favorite update failed: {ex.Message}");
+            ShowStatus($"Favorite update failed: {ex.Message}", InfoBarSeverity.Error);
+        }
     }
 
     private async Task RefreshAfterMutation()
@@ -536,6 +560,8 @@ public sealed partial class ProfilesPage : Page
         _statusDismissCts?.Cancel();
         _statusDismissCts = new CancellationTokenSource();
 
+        // Clears a title left by the licence warning.
+        StatusInfoBar.Title = "";
         StatusInfoBar.Message = message;
         StatusInfoBar.Severity = severity;
         StatusInfoBar.IsClosable = true;

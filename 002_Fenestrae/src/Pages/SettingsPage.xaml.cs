@@ -469,7 +469,8 @@ public sealed partial class SettingsPage : Page
             btn.Content = original.ToDisplayString();
         }
 
-        if (AppServices.MainWindow is not null)
+        // A recording started while this one was being cancelled keeps the hotkeys suspended.
+        if (AppServices.MainWindow is not null && _recordingButton is null)
             await AppServices.MainWindow.ResumeGlobalHotkeys();
     }
 
@@ -503,14 +504,14 @@ public sealed partial class SettingsPage : Page
     /// <summary>
     /// Reloads before writing and touches only the four general fields, so key bindings and
     /// DebugLogging saved by other handlers are not reverted. NumberBox values are doubles and the
-    /// cast truncates, e.g. 12.7 becomes 12.
+    /// cast truncates, e.g. 12.7 becomes 12; a cleared box (NaN) keeps the stored value.
     /// </summary>
     private async Task SaveSettings()
     {
         var settings = await AppServices.SettingsService.LoadAsync();
 
-        settings.SnapThreshold = (int)SnapThresholdBox.Value;
-        settings.ArrangeModePadding = (int)PaddingBox.Value;
+        if (!double.IsNaN(SnapThresholdBox.Value)) settings.SnapThreshold = (int)SnapThresholdBox.Value;
+        if (!double.IsNaN(PaddingBox.Value)) settings.ArrangeModePadding = (int)PaddingBox.Value;
         settings.RunAtStartup = RunAtStartupToggle.IsOn;
         settings.StartMinimized = StartMinimizedToggle.IsOn;
 
