@@ -20,6 +20,11 @@ public class EngineTests
         var far = SnapEngine.Snap(new Rect(520, 300, 920, 600), [other], Monitor, NoGrid);
         Assert.Equal(new Rect(520, 300, 920, 600), far.SnappedRect);
         Assert.Empty(far.GuideLines);
+
+        // A right or bottom edge that snaps gets the guide on that edge.
+        var farSides = SnapEngine.Snap(new Rect(700, 700, 1088, 988), [new Rect(1100, 1000, 1500, 1060)], Monitor, NoGrid);
+        Assert.Equal(new Rect(712, 712, 1100, 1000), farSides.SnappedRect);
+        Assert.Equal([1100, 1000], farSides.GuideLines.Select(g => g.X1 == g.X2 ? g.X1 : g.Y1));
     }
 
     [Fact]

@@ -57,7 +57,9 @@ public static class SnapEngine
         TrySnap(dragged.CenterX, safeZone.CenterX, threshold, ref bestSnapX, ref bestSnapDistX);
         TrySnap(dragged.CenterY, safeZone.CenterY, threshold, ref bestSnapY, ref bestSnapDistY);
 
-        // Snap to grid lines
+        // Snap to grid lines; the lines are kept for placing the edge guides below.
+        var gridXs = new List<int>();
+        var gridYs = new List<int>();
         if (settings.GridColumns > 0)
         {
             // Integer division drops the remainder, so the last column line may fall short of the
@@ -75,6 +77,7 @@ public static class SnapEngine
             for (var c = 0; c <= settings.GridColumns; c++)
             {
                 var gridX = safeZone.Left + c * colWidth;
+                gridXs.Add(gridX);
                 TrySnap(dragged.Left, gridX, gridSnapThreshold, ref bestSnapX, ref bestSnapDistX);
                 TrySnap(dragged.Right, gridX, gridSnapThreshold, ref bestSnapX, ref bestSnapDistX);
             }
@@ -87,6 +90,7 @@ public static class SnapEngine
             for (var r = 0; r <= rows; r++)
             {
                 var gridY = safeZone.Top + r * rowHeight;
+                gridYs.Add(gridY);
                 TrySnap(dragged.Top, gridY, gridSnapThreshold, ref bestSnapY, ref bestSnapDistY);
                 TrySnap(dragged.Bottom, gridY, gridSnapThreshold, ref bestSnapY, ref bestSnapDistY);
             }
@@ -113,7 +117,14 @@ public static class SnapEngine
             else if (isCenterOther)
                 guideLines.Add(new GuideLine(snapped.CenterX, monitorBounds.Top, snapped.CenterX, monitorBounds.Bottom, GuideLineType.CenterOther));
             else
-                guideLines.Add(new GuideLine(snapped.Left, monitorBounds.Top, snapped.Left, monitorBounds.Bottom, GuideLineType.Edge));
+            {
+                // The edge guide goes on the right edge when that edge sits on a target, else on
+                // the left edge.
+                var rightOnTarget = snapped.Right == safeZone.Right || gridXs.Contains(snapped.Right) ||
+                    others.Any(o => snapped.Right == o.Left || snapped.Right == o.Right);
+                var edgeX = rightOnTarget ? snapped.Right : snapped.Left;
+                guideLines.Add(new GuideLine(edgeX, monitorBounds.Top, edgeX, monitorBounds.Bottom, GuideLineType.Edge));
+            }
         }
 
         if (bestSnapDistY <= threshold)
@@ -126,7 +137,12 @@ public static class SnapEngine
             else if (isCenterOther)
                 guideLines.Add(new GuideLine(monitorBounds.Left, snapped.CenterY, monitorBounds.Right, snapped.CenterY, GuideLineType.CenterOther));
             else
-                guideLines.Add(new GuideLine(monitorBounds.Left, snapped.Top, monitorBounds.Right, snapped.Top, GuideLineType.Edge));
+            {
+                var bottomOnTarget = snapped.Bottom == safeZone.Bottom || gridYs.Contains(snapped.Bottom) ||
+                    others.Any(o => snapped.Bottom == o.Top || snapped.Bottom == o.Bottom);
+                var edgeY = bottomOnTarget ? snapped.Bottom : snapped.Top;
+                guideLines.Add(new GuideLine(monitorBounds.Left, edgeY, monitorBounds.Right, edgeY, GuideLineType.Edge));
+            }
         }
 
         // Compute spacing indicators
