@@ -101,12 +101,15 @@ public sealed class JobTests : IDisposable
         var expectedLeft = snaps ? 500 : 558;
         Assert.Equal(new Rect(expectedLeft, 100, expectedLeft + 400, 400), RectOf(right));
         Assert.Equal(new Rect(100, 100, 500, 400), RectOf(left));
+        // Once dropped, the moved window is drawn again among the others.
+        Assert.Equal(2, _desktop.Overlays[0].LastScene?.WindowRects?.Count);
     }
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void ArrangeMode_ShiftClickTwoAndAlignLeft(bool bindingNeedsWin)
+    [InlineData('L', false, 100, 100, 100, 500)]
+    [InlineData('L', true, 100, 100, 300, 500)]
+    [InlineData('M', false, 300, 300, 200, 300)]
+    public void ArrangeMode_ShiftClickTwoThenAlign(char key, bool bindingNeedsWin, int aLeft, int aTop, int bLeft, int bTop)
     {
         var a = _desktop.Open(@"C:\Apps\a.exe", "A", 100, 100, 500, 400);
         var b = _desktop.Open(@"C:\Apps\b.exe", "B", 300, 500, 900, 800);
@@ -121,12 +124,11 @@ public sealed class JobTests : IDisposable
         _desktop.PressMouse(600, 600); _desktop.ReleaseMouse(600, 600);
         _desktop.ReleaseKey(VK_SHIFT);
         Assert.Equal(2, controller.SelectedCount);
-        _desktop.Type('L');
+        _desktop.Type(key);
 
-        // L alone does not fire a binding that asks for Win + L.
-        var bLeft = bindingNeedsWin ? 300 : 100;
-        Assert.Equal(new Rect(100, 100, 500, 400), RectOf(a));
-        Assert.Equal(new Rect(bLeft, 500, bLeft + 600, 800), RectOf(b));
+        // L aligns left, but not for a binding that asks for Win + L; M centres both on both axes.
+        Assert.Equal(new Rect(aLeft, aTop, aLeft + 400, aTop + 300), RectOf(a));
+        Assert.Equal(new Rect(bLeft, bTop, bLeft + 600, bTop + 300), RectOf(b));
     }
 
     [Fact]

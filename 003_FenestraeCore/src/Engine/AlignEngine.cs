@@ -6,7 +6,7 @@ public static class AlignEngine
 {
     /// <summary>
     /// Returns the rects in input order with their sizes kept: Left/Top move to the smallest
-    /// edge, Right/Bottom to the largest, and the centre modes to the centre line of the group's
+    /// edge, Right/Bottom to the largest, and the centre modes to the centre lines of the group's
     /// bounding box.
     /// </summary>
     public static List<Rect> Align(IReadOnlyList<Rect> rects, AlignMode mode)
@@ -29,6 +29,7 @@ public static class AlignEngine
             AlignMode.Bottom => r.MoveTo(r.Left, maxBottom - r.Height),
             AlignMode.CenterHorizontal => r.MoveTo(centerX - r.Width / 2, r.Top),
             AlignMode.CenterVertical => r.MoveTo(r.Left, centerY - r.Height / 2),
+            AlignMode.Center => r.MoveTo(centerX - r.Width / 2, centerY - r.Height / 2),
             _ => r,
         }).ToList();
     }

@@ -8,6 +8,8 @@ public enum AlignMode
     Bottom,
     CenterHorizontal,
     CenterVertical,
+    /// <summary>Both centre lines at once.</summary>
+    Center,
 }
 
 public enum DistributeAxis

@@ -802,7 +802,8 @@ public sealed class ArrangeModeController : IDisposable
         {
             windows = _currentWindows
                 .Where(w => !ExcludeHandles.Contains(w.NativeHandle))
-                .Where(w => w.NativeHandle != _draggedHandle)  // Exclude dragged window — its position is rendered by GhostRect
+                // Exclude the dragged window while its position is rendered by GhostRect
+                .Where(w => !(_isDragging || _isResizing) || w.NativeHandle != _draggedHandle)
                 .Select(w => new WindowRectInfo(
                     new Rect(w.Left, w.Top, w.Right, w.Bottom),
                     w.Title,
@@ -964,7 +965,7 @@ public sealed class ArrangeModeController : IDisposable
             if (_selectedHandles.Count == 1)
                 CenterOnMonitor(horizontal: true, vertical: true);
             else
-                ApplyAlign(AlignMode.CenterVertical);
+                ApplyAlign(AlignMode.Center);
             return;
         }
 
@@ -1271,7 +1272,8 @@ public sealed class ArrangeModeController : IDisposable
                 _selectedProfileIndex = -1;
                 RenderAll();
             });
-        });
+        }).ContinueWith(t => Log($"  Profile save failed: {t.Exception!.GetBaseException().Message}"),
+            TaskContinuationOptions.OnlyOnFaulted);
     }
 
     private void ExitSaveMode()
