@@ -9,9 +9,9 @@ namespace Fenestrae.Core.Engine;
 public static class SnapEngine
 {
     public static SnapResult Snap(
-        Models.Rect dragged,
-        IReadOnlyList<Models.Rect> others,
-        Models.Rect monitorBounds,
+        Rect dragged,
+        IReadOnlyList<Rect> others,
+        Rect monitorBounds,
         SnapSettings settings)
     {
         var threshold = settings.SnapThreshold;
@@ -26,7 +26,7 @@ public static class SnapEngine
         var bestSnapDistY = threshold + 1;
 
         // Build safe zone by shrinking monitor bounds by padding
-        var safeZone = new Models.Rect(
+        var safeZone = new Rect(
             monitorBounds.Left + padding,
             monitorBounds.Top + padding,
             monitorBounds.Right - padding,
@@ -174,7 +174,7 @@ public static class SnapEngine
     }
 
     private static List<SpacingIndicator> ComputeSpacingIndicators(
-        Models.Rect snapped, IReadOnlyList<Models.Rect> others)
+        Rect snapped, IReadOnlyList<Rect> others)
     {
         var indicators = new List<SpacingIndicator>();
 
@@ -231,9 +231,9 @@ public static class SnapEngine
     /// <summary>
     /// Strict inequalities make rectangles that only share an edge count as not overlapping.
     /// </summary>
-    private static bool HasVerticalOverlap(Models.Rect a, Models.Rect b) =>
+    private static bool HasVerticalOverlap(Rect a, Rect b) =>
         a.Top < b.Bottom && a.Bottom > b.Top;
 
-    private static bool HasHorizontalOverlap(Models.Rect a, Models.Rect b) =>
+    private static bool HasHorizontalOverlap(Rect a, Rect b) =>
         a.Left < b.Right && a.Right > b.Left;
 }

@@ -30,8 +30,7 @@ public sealed class AppSettings
     // Profile
     public string? ActiveProfileId { get; set; }
     /// <summary>
-    /// Keyed by string; TopologyBindings pairs with the short topology hash and profile Id by type
-    /// only as shown.
+    /// Maps a monitor topology hash (MonitorTopology.Hash) to the Id of a profile.
     /// </summary>
     public Dictionary<string, string> TopologyBindings { get; set; } = new();
 

@@ -52,18 +52,18 @@ public class RestoreService
         if (ExcludeHandle != 0)
             currentWindows = currentWindows.Where(w => w.NativeHandle != ExcludeHandle).ToList();
 
-        // Holds indexes into currentWindows, not native handles, so one live window is matched to
-        // at most one saved window.
-        var usedHandles = new HashSet<int>();
+        // Indexes into currentWindows already matched, so one live window is matched to at most one
+        // saved window.
+        var usedIndexes = new HashSet<int>();
         var missingWindows = new List<WindowSnapshot>();
 
         // Phase 1: move windows that are currently visible on the desktop (skip already-correct ones)
         foreach (var saved in profile.Windows)
         {
-            var idx = FindMatch(saved, currentWindows, usedHandles);
+            var idx = FindMatch(saved, currentWindows, usedIndexes);
             if (idx >= 0)
             {
-                usedHandles.Add(idx);
+                usedIndexes.Add(idx);
                 var match = currentWindows[idx];
                 // Windows already at the exact saved rectangle are left alone so they are not
                 // touched needlessly.
