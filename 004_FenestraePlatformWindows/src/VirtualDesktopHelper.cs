@@ -87,7 +87,7 @@ public static partial class VirtualDesktopHelper
 
     [ComImport]
     [Guid("a5cd92ff-29be-454c-8d04-d82879fb3f1b")]
-    [System.Runtime.InteropServices.InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface IVirtualDesktopManager
     {
         /// <summary>

@@ -1,4 +1,5 @@
 using Common.Platform.Windows.Interop;
+using Fenestrae.Core;
 using Fenestrae.Core.Interfaces;
 using Fenestrae.Core.Models;
 using Fenestrae.Platform.Windows.Interop;
@@ -121,7 +122,7 @@ public class WindowsWindowService : IWindowService
             User32.GetWindowText(hWnd, sb, sb.Capacity);
             var title = sb.ToString();
 
-            if (title == "FenestraeOverlay") return true;
+            if (title == Constants.OverlayWindowTitle) return true;
 
             User32.GetWindowThreadProcessId(hWnd, out var pid);
             var exePath = GetProcessExePath(pid);
@@ -178,7 +179,7 @@ public class WindowsWindowService : IWindowService
         // Log BEFORE state
         DebugFileLogger.LogWindowInfo("MoveWindow-target", handle);
 
-        var result = DebugFileLogger.LoggedSetWindowPos(handle, left, top, width, height, (uint)flags, "MoveWindow");
+        var result = DebugFileLogger.LoggedSetWindowPos(handle, left, top, width, height, flags, "MoveWindow");
         _logSink?.Invoke($"SetWindowPos(0x{handle:X}, {left},{top},{width},{height}) → {result}");
     }
 

@@ -7,9 +7,8 @@ using Fenestrae.Core.Services;
 namespace Fenestrae.Platform.Windows.Overlay;
 
 /// <summary>
-/// Core feature controller — not a UI prototype.
-/// This IS the arrange mode: mouse/keyboard input, drag engine, snap engine,
-/// overlay lifecycle, selection state, profile save. All orchestration lives here.
+/// Arrange mode: mouse and keyboard input, dragging and resizing with snapping, the overlay
+/// lifecycle, the selection, and saving the result as a profile.
 /// </summary>
 public sealed class ArrangeModeController : IDisposable
 {
@@ -237,16 +236,14 @@ public sealed class ArrangeModeController : IDisposable
         int primaryWidth = topology.Monitors.FirstOrDefault(m => m.IsPrimary)?.Width
             ?? topology.Monitors.FirstOrDefault()?.Width ?? 1920;
 
-        int gridPreset;
         // The thresholds pick indexes into GridPresets, not column counts. 3840 px or wider gives
         // index 3 (12 columns), 2560 gives index 5 (8 columns), 1920 gives index 6 (6 columns),
         // and anything narrower gives index 7 (4 columns).
-        if (primaryWidth >= 3840) gridPreset = 3;
-        else if (primaryWidth >= 2560) gridPreset = 5;
-        else if (primaryWidth >= 1920) gridPreset = 6;
-        else gridPreset = 7;
+        if (primaryWidth >= 3840) _gridPresetIndex = 3;
+        else if (primaryWidth >= 2560) _gridPresetIndex = 5;
+        else if (primaryWidth >= 1920) _gridPresetIndex = 6;
+        else _gridPresetIndex = 7;
 
-        _gridPresetIndex = gridPreset;
         Log($"ACTIVATE — {topology.Monitors.Count} monitor(s), primaryWidth={primaryWidth}, grid={GridPresets[_gridPresetIndex]}col");
 
         foreach (var m in topology.Monitors)
@@ -363,7 +360,7 @@ public sealed class ArrangeModeController : IDisposable
         Log($"MouseDown({x},{y}) — hit \"{hit.Title}\" handle={hit.NativeHandle} shift={shiftDown} ctrl={ctrlDown}");
 
         DebugFileLogger.Log("DRAG",
-            $"MouseDown grab: handle=0x{(long)hit.NativeHandle:X} \"{hit.Title}\" " +
+            $"MouseDown grab: handle=0x{hit.NativeHandle:X} \"{hit.Title}\" " +
             $"snapshot=({hit.Left},{hit.Top},{hit.Right},{hit.Bottom}) " +
             $"monitor={hit.MonitorIndex} monBounds=({_currentMonitorBounds.Left},{_currentMonitorBounds.Top},{_currentMonitorBounds.Right},{_currentMonitorBounds.Bottom})");
         DebugFileLogger.LogWindowInfo("MouseDown-grabbed", hit.NativeHandle);
@@ -423,7 +420,7 @@ public sealed class ArrangeModeController : IDisposable
                 int moveY = _lastSnappedRect.Top - _multiDragGroup.First(g => g.handle == _draggedHandle).origRect.Top;
                 Log($"MouseUp({x},{y}) {StateTag()} — COMMIT MULTI-DRAG ({_multiDragGroup.Count} windows, delta={moveX},{moveY})");
                 DebugFileLogger.Log("COMMIT",
-                    $"MULTI-DRAG mouse=({x},{y}) primaryHandle=0x{(long)_draggedHandle:X} " +
+                    $"MULTI-DRAG mouse=({x},{y}) primaryHandle=0x{_draggedHandle:X} " +
                     $"lastSnapped=({_lastSnappedRect.Left},{_lastSnappedRect.Top},{_lastSnappedRect.Right},{_lastSnappedRect.Bottom}) " +
                     $"delta=({moveX},{moveY}) groupSize={_multiDragGroup.Count}");
                 // ToList materialises all targets before any MoveWindow call runs.
@@ -445,7 +442,7 @@ public sealed class ArrangeModeController : IDisposable
             {
                 Log($"MouseUp({x},{y}) {StateTag()} — COMMIT DRAG to {_lastSnappedRect.Left},{_lastSnappedRect.Top} {_lastSnappedRect.Width}x{_lastSnappedRect.Height}");
                 DebugFileLogger.Log("COMMIT",
-                    $"SINGLE-DRAG mouse=({x},{y}) handle=0x{(long)_draggedHandle:X} " +
+                    $"SINGLE-DRAG mouse=({x},{y}) handle=0x{_draggedHandle:X} " +
                     $"originalRect=({_draggedRect.Left},{_draggedRect.Top},{_draggedRect.Right},{_draggedRect.Bottom}) " +
                     $"lastSnapped=({_lastSnappedRect.Left},{_lastSnappedRect.Top},{_lastSnappedRect.Right},{_lastSnappedRect.Bottom}) " +
                     $"delta=({_lastSnappedRect.Left-_draggedRect.Left},{_lastSnappedRect.Top-_draggedRect.Top})");
@@ -463,7 +460,7 @@ public sealed class ArrangeModeController : IDisposable
         {
             Log($"MouseUp({x},{y}) {StateTag()} — COMMIT RESIZE to {_lastSnappedRect.Left},{_lastSnappedRect.Top} {_lastSnappedRect.Width}x{_lastSnappedRect.Height}");
             DebugFileLogger.Log("COMMIT",
-                $"RESIZE handle=0x{(long)_draggedHandle:X} " +
+                $"RESIZE handle=0x{_draggedHandle:X} " +
                 $"original=({_originalDraggedRect.Left},{_originalDraggedRect.Top},{_originalDraggedRect.Right},{_originalDraggedRect.Bottom}) " +
                 $"target=({_lastSnappedRect.Left},{_lastSnappedRect.Top},{_lastSnappedRect.Right},{_lastSnappedRect.Bottom})");
             _windowService.MoveWindow(_draggedHandle, _lastSnappedRect.Left, _lastSnappedRect.Top,
@@ -640,8 +637,7 @@ public sealed class ArrangeModeController : IDisposable
         {
             // Resize takes the raw mouse position with no snapping. Only Shift (aspect lock)
             // changes the result.
-            bool constrain = _shiftHeld;
-            var resizedRect = ComputeResizedRect(x, y, _originalDraggedRect, _resizeZone, constrainAspect: constrain);
+            var resizedRect = ComputeResizedRect(x, y, _originalDraggedRect, _resizeZone, constrainAspect: _shiftHeld);
             _lastSnappedRect = resizedRect;
 
             _moveLogThrottle++;
