@@ -121,7 +121,7 @@ public partial class App : Application
                 var dialog = new Microsoft.UI.Xaml.Controls.ContentDialog
                 {
                     Title = "Fenestrae crashed last time",
-                    Content = $"An unexpected error occurred in the previous session. The crash details have been logged.",
+                    Content = "An unexpected error occurred in the previous session. The crash details have been logged.",
                     PrimaryButtonText = "View Log",
                     CloseButtonText = "Dismiss",
                     DefaultButton = Microsoft.UI.Xaml.Controls.ContentDialogButton.Close,

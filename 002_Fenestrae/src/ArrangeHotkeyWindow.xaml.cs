@@ -42,9 +42,9 @@ public sealed partial class ArrangeHotkeyWindow : Window
         }
 
         // Set custom icon
-        var iconPath = System.IO.Path.Combine(AppContext.BaseDirectory, "app-icon.ico");
+        var iconPath = Path.Combine(AppContext.BaseDirectory, "app-icon.ico");
         // The icon is optional; without the file the default icon stays.
-        if (System.IO.File.Exists(iconPath))
+        if (File.Exists(iconPath))
         {
             AppWindow.SetIcon(iconPath);
         }

@@ -98,7 +98,7 @@ internal static class LayoutDriftChecker
                 {
                     MonitorTopology topology = AppServices.MonitorService.GetCurrentTopology();
                     string desktopName = VirtualDesktopHelper.GetCurrentDesktopName();
-                    _ = await AppServices.ProfileService.SaveProfileAsync(
+                    await AppServices.ProfileService.SaveProfileAsync(
                         name, filteredWindows, topology, desktopName);
                     if (AppServices.TrayManager is not null)
                         await AppServices.TrayManager.RefreshMenuAsync();

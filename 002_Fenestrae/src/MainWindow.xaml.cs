@@ -134,7 +134,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         AppServices.MonitorService = monitorService;
         AppServices.SettingsService = settingsService;
         AppServices.LicenseManager = licenseManager;
-        AppServices.UpdateService = new Fenestrae.Platform.Windows.WindowsUpdateService();
+        AppServices.UpdateService = new WindowsUpdateService();
         AppServices.MainWindow = this;
         AppServices.MainWindowHandle = _hwnd;
         AppServices.Log = msg => AppendLog(msg);
@@ -261,7 +261,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             var ok = User32.RegisterHotKey(_hwnd, HOTKEY_ID_ARRANGE, (uint)arrangeCombo.ToModifierFlags(), (uint)arrangeCombo.Key);
             // Must be read right after RegisterHotKey, before any other call (the log's file
             // I/O included) can overwrite the thread's last error.
-            var err = ok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+            var err = ok ? 0 : Marshal.GetLastWin32Error();
             AppendLog($"RegisterHotKey {arrangeCombo.ToDisplayString()}: {ok}");
             if (!ok)
             {
@@ -272,7 +272,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         if (bindings.TryGetValue("global.show_window", out var showCombo))
         {
             var showOk = User32.RegisterHotKey(_hwnd, HOTKEY_ID_SHOW, (uint)showCombo.ToModifierFlags(), (uint)showCombo.Key);
-            var showErr = showOk ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+            var showErr = showOk ? 0 : Marshal.GetLastWin32Error();
             DebugFileLogger.LogInfo("HOTKEY", $"RegisterHotKey {showCombo.ToDisplayString()}: {showOk}" + (showOk ? "" : $" (err={showErr}"));
         }
     }
@@ -603,12 +603,12 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             }
         }
 
-        var folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Fenestrae", "feedback");
-        System.IO.Directory.CreateDirectory(folder);
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Fenestrae", "feedback");
+        Directory.CreateDirectory(folder);
         // The file name has one-second resolution, so two submissions within the same second write
         // to the same file and the later one replaces it.
         var fileName = $"feedback-{DateTime.UtcNow:yyyyMMdd-HHmmss}.md";
-        await System.IO.File.WriteAllTextAsync(System.IO.Path.Combine(folder, fileName), body);
+        await File.WriteAllTextAsync(Path.Combine(folder, fileName), body);
         AppendLog("Feedback saved locally to " + fileName);
         ShowFeedbackConfirmation("Thank you! Your feedback has been saved. It will be submitted when the feedback service is available.");
     }
@@ -688,6 +688,6 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         DebugFileLogger.Flush();
         // Forces the process to end even if background tasks or hooks would otherwise keep it
         // running.
-        System.Environment.Exit(0);
+        Environment.Exit(0);
     }
 }

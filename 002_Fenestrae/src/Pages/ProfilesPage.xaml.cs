@@ -285,7 +285,7 @@ public sealed partial class ProfilesPage : Page
                 .ToList();
 
             var topology = AppServices.MonitorService.GetCurrentTopology();
-            var vdName = Fenestrae.Platform.Windows.VirtualDesktopHelper.GetCurrentDesktopName();
+            var vdName = VirtualDesktopHelper.GetCurrentDesktopName();
             var profile = await AppServices.ProfileService.SaveProfileAsync(
                 name, filteredWindows, topology, vdName);
 
@@ -340,14 +340,13 @@ public sealed partial class ProfilesPage : Page
 
     private static UIElement CreateSectionHeader(string title)
     {
-        var tb = new TextBlock
+        return new TextBlock
         {
             Text = title,
             Style = (Style)Application.Current.Resources["CaptionTextBlockStyle"],
             Opacity = 0.6,
             Margin = new Thickness(0, 12, 0, 0),
         };
-        return tb;
     }
 
     private UIElement CreateProfileCard(Profile profile, bool licensed = true, bool isContextual = false)

@@ -454,14 +454,12 @@ public sealed partial class SettingsPage : Page
         {
             btn.Content = "System hotkey detected!";
             // Restore label after 3 seconds
-            var restoreCombo = original;
-            var restoreBtn = btn;
             // The delayed restore runs through the dispatcher, so the Content assignment after the
             // delay happens on the UI thread.
             Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread().TryEnqueue(async () =>
             {
                 await Task.Delay(3000);
-                restoreBtn.Content = restoreCombo.ToDisplayString();
+                btn.Content = original.ToDisplayString();
             });
         }
         else
